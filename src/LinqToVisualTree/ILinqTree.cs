@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+using System.Windows;
+
+namespace LinqToVisualTree
+{
+    public interface ILinqTree<T>
+    {
+        IEnumerable<T> Children();
+        T Parent { get; }
+    }
+}
