@@ -42,14 +42,13 @@ namespace BrilaVoBridge.Tests
             _cloudService.CreateNewDoctor(_doctor.Fname, _doctor.Lname, _doctor.Phone, _doctor.Email, _doctor.Password, _doctor.Credits, out brilavoId, out alreadyExists);
         }
 
-        private string Upload(string token, out HttpWebResponse response, out bool? isReady, out string transactionId)
+        private void Upload(string token, out HttpWebResponse response, out bool? isReady, out string transactionId)
         {
             var file = Path.GetTempFileName();
             File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
             string redirectUrl;
-            var message = _cloudService.UploadCase(token, "Doe Jane", 41, 1, file, out response, out isReady, out redirectUrl, out transactionId);
+            _cloudService.UploadCase(token, "Doe Jane", 41, 1, file, out response, out isReady, out redirectUrl, out transactionId);
             File.Delete(file);
-            return message;
         }
 
         [Fact]
