@@ -122,7 +122,25 @@ namespace BrilaVoBridge.Tests
             Assert.True(isReady);
             _cloudService.GetCeph(_doctor.Token, transactionId, out redirectUrl);
             Assert.True(redirectUrl.IsValidUrl());
-            Assert.Contains("?", redirectUrl);
+            // as UploadImageWindow opens it
+            Assert.Contains("Doe Jane", Get(redirectUrl + "&user=" + _doctor.Email + "&password=" + _doctor.Password.CreateMD5()));
+        }
+
+        [Fact]
+        public void GoToMyAccountAddressOpensTheAccountPageOnlyWithThePassword()
+        {
+            Register();
+            // as TrayHelper builds it from the registry's email and MD5 password
+            var url = _cloudService.AccountsUrl + @"?action=login&user=" + _doctor.Email + "&password=";
+
+            Assert.Contains("Ann Jones", Get(url + _doctor.Password.CreateMD5()));
+            Assert.Throws<WebException>(() => Get(url + _doctor.Password));
+        }
+
+        private static string Get(string url)
+        {
+            using (var client = new WebClient())
+                return client.DownloadString(url);
         }
     }
 }
