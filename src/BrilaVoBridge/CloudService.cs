@@ -37,7 +37,8 @@ namespace BrilaVoBridge
         {
             HttpWebResponse response;
             var fields = Send("api/doctors", null, out response, "fname", fname, "lname", lname, "phone", phone, "email", email, "password", password, "credits", credits.ToString());
-            brilavoId = fields.ContainsKey("id") ? int.Parse(fields["id"]) : -1;
+            var id = Field(fields, "id");
+            brilavoId = id == null ? -1 : int.Parse(id);
             alreadyExists = response != null && response.StatusCode == HttpStatusCode.Conflict;
             return Field(fields, "message");
         }
@@ -75,7 +76,8 @@ namespace BrilaVoBridge
 
         private static bool? ReadyField(Dictionary<string, string> fields)
         {
-            return fields.ContainsKey("isReady") ? fields["isReady"] == "true" : (bool?)null;
+            var isReady = Field(fields, "isReady");
+            return isReady == null ? (bool?)null : isReady == "true";
         }
 
         /// <summary>
