@@ -28,6 +28,11 @@ namespace BrilaVoBridge.Tests
             Assert.Equal("", model["Password"]);
             model.Email = "dr.jones@example.com";
             Assert.Equal("", model["Email"]);
+            Assert.Equal("Can not be empty", model.Error);
+            model.Fname = "Ann";
+            model.Lname = "Jones";
+            model.Phone = "555";
+            Assert.Equal("", model.Error);
         }
 
         [Fact]
@@ -38,6 +43,10 @@ namespace BrilaVoBridge.Tests
             Assert.False(model.IsValid());
             model.Token = "dG9rZW4=";
             Assert.True(model.IsValid());
+            model.User = "dr.jones@example.com";
+            model.Password = "p";
+            model.TransactionId = "t1";
+            Assert.Equal("", model.Error);
             Assert.Equal("Patient Name: Doe Jane\n\nPatient Age: 41\n\nPatient Gender: Female", model.ToString());
         }
 

@@ -27,6 +27,8 @@ namespace WelneVia
                 PropertyInfo[] props = this.GetType().GetProperties();
                 foreach (PropertyInfo prop in props)
                 {
+                    if (prop.Name == "Error" || prop.GetIndexParameters().Length > 0)
+                        continue;
                     string errorMessage = this[prop.Name];
                     if (!string.IsNullOrWhiteSpace(errorMessage))
                         return errorMessage;
