@@ -123,7 +123,7 @@ namespace BrilaVoBridge.Tests
             _cloudService.GetCeph(_doctor.Token, transactionId, out redirectUrl);
             Assert.True(redirectUrl.IsValidUrl());
             // as UploadImageWindow opens it
-            Assert.Contains("Doe Jane", Get(redirectUrl + "&user=" + _doctor.Email + "&password=" + _doctor.Password.CreateMD5()));
+            Assert.Contains("Doe Jane", Get(redirectUrl + "&user=" + WebUtility.UrlEncode(_doctor.Email) + "&password=" + WebUtility.UrlEncode(_doctor.Password.CreateMD5())));
         }
 
         [Fact]
@@ -131,9 +131,9 @@ namespace BrilaVoBridge.Tests
         {
             Register();
             // as TrayHelper builds it from the registry's email and MD5 password
-            var url = _cloudService.AccountsUrl + @"?action=login&user=" + _doctor.Email + "&password=";
+            var url = _cloudService.AccountsUrl + @"?action=login&user=" + WebUtility.UrlEncode(_doctor.Email) + "&password=";
 
-            Assert.Contains("Ann Jones", Get(url + _doctor.Password.CreateMD5()));
+            Assert.Contains("Ann Jones", Get(url + WebUtility.UrlEncode(_doctor.Password.CreateMD5())));
             Assert.Throws<WebException>(() => Get(url + _doctor.Password));
         }
 

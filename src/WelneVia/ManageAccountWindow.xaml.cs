@@ -24,18 +24,20 @@ namespace WelneVia
 
 			try
 			{
-				var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(ObtaRa.SettingsHelper.BridgeKeyPath);
-				if (key != null)
+				using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(ObtaRa.SettingsHelper.BridgeKeyPath))
 				{
-					_model.Token = (string)key.GetValue("authToken");
-
-					var token = BrilaVoBridge.Extensions.DecodeBase64(_model.Token);
-					var splitIndex = token.IndexOf('+');
-					if (splitIndex > 0 && splitIndex < token.Length - 1)
+					if (key != null)
 					{
-						_model.Password = token.Substring(splitIndex + 1);
+						_model.Token = (string)key.GetValue("authToken");
+
+						var token = BrilaVoBridge.Extensions.DecodeBase64(_model.Token);
+						var splitIndex = token.IndexOf('+');
+						if (splitIndex > 0 && splitIndex < token.Length - 1)
+						{
+							_model.Password = token.Substring(splitIndex + 1);
+						}
+						_model.Email = (string)key.GetValue("userEmail");
 					}
-					_model.Email = (string)key.GetValue("userEmail");
 				}
 				this.DataContext = _model;
 				passwordBox.Password = _model.Password;
@@ -62,29 +64,37 @@ namespace WelneVia
 
 						Action action = () =>
 						{
-							progessBar.Visibility = Visibility.Collapsed;
-
-							if (loginResult)
+							try
 							{
-								var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(ObtaRa.SettingsHelper.BridgeKeyPath, true);
+								progessBar.Visibility = Visibility.Collapsed;
 
-								key.SetValue("authToken", _model.Token);
-								key.SetValue("userEmail", _model.Email);
-								key.SetValue("password", BrilaVoBridge.Extensions.CreateMD5(_model.Password));
+								if (loginResult)
+								{
+									using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(ObtaRa.SettingsHelper.BridgeKeyPath))
+									{
+										key.SetValue("authToken", _model.Token);
+										key.SetValue("userEmail", _model.Email);
+										key.SetValue("password", BrilaVoBridge.Extensions.CreateMD5(_model.Password));
+									}
+								}
+
+								if (brilavoId > -1)
+								{
+									MessageBox.Show(@"Your new account is now active. Login with your email as the username at brilavo.com, or right-click the BrilaVo-Bridge application from the task bar, and select ""Go to my account"". If you ever change your password, select ""Account settings"" and update the BrilaVo-Bridge too.", "Info", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+								}
+								else
+								{
+									MessageBox.Show(message, "Info", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+								}
+
+								if (loginResult)
+								{
+									this.Close();
+								}
 							}
-
-							if (brilavoId > -1)
+							catch (Exception ex)
 							{
-								MessageBox.Show(@"Your new account is now active. Login with your email as the username at brilavo.com, or right-click the BrilaVo-Bridge application from the task bar, and select ""Go to my account"". If you ever change your password, select ""Account settings"" and update the BrilaVo-Bridge too.", "Info", MessageBoxButton.OK, MessageBoxImage.Asterisk);
-							}
-							else
-							{
-								MessageBox.Show(message, "Info", MessageBoxButton.OK, MessageBoxImage.Asterisk);
-							}
-
-							if (loginResult)
-							{
-								this.Close();
+								MessageBox.Show(ex.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
 							}
 						};
 

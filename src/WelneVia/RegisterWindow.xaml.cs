@@ -61,29 +61,38 @@ namespace WelneVia
 
 								Action action = () =>
 								{
-									progessBar.Visibility = Visibility.Collapsed;
+									try
+									{
+										progessBar.Visibility = Visibility.Collapsed;
 
-									if (_loginResult)
-									{
-										var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(ObtaRa.SettingsHelper.BridgeKeyPath, true);
-										key.SetValue("authToken", _model.Token);
-										key.SetValue("userEmail", _model.Email);
-										key.SetValue("password", BrilaVoBridge.Extensions.CreateMD5(_model.Password));
-									}
+										if (_loginResult)
+										{
+											using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(ObtaRa.SettingsHelper.BridgeKeyPath))
+											{
+												key.SetValue("authToken", _model.Token);
+												key.SetValue("userEmail", _model.Email);
+												key.SetValue("password", BrilaVoBridge.Extensions.CreateMD5(_model.Password));
+											}
+										}
 
-									if (brilavoId > -1)
-									{
-										MessageBox.Show(this, @"Your new account is now active. Login with your email as the username at brilavo.com, or right-click the BrilaVo-Bridge application from the task bar, and select ""Go to my account"". If you ever change your password, select ""Account settings"" and update the BrilaVo-Bridge too.", "Info", MessageBoxButton.OK, MessageBoxImage.Asterisk);
-									}
-									else
-									{
-										MessageBox.Show(this, message, "Info", MessageBoxButton.OK, MessageBoxImage.Asterisk);
-									}
+										if (brilavoId > -1)
+										{
+											MessageBox.Show(this, @"Your new account is now active. Login with your email as the username at brilavo.com, or right-click the BrilaVo-Bridge application from the task bar, and select ""Go to my account"". If you ever change your password, select ""Account settings"" and update the BrilaVo-Bridge too.", "Info", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+										}
+										else
+										{
+											MessageBox.Show(this, message, "Info", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+										}
 
-									if (_loginResult)
+										if (_loginResult)
+										{
+											this.DialogResult = true;
+											this.Close();
+										}
+									}
+									catch (Exception ex)
 									{
-										this.DialogResult = true;
-										this.Close();
+										MessageBox.Show(ex.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
 									}
 								};
 
@@ -93,6 +102,7 @@ namespace WelneVia
 							}
 							catch (Exception ex)
 							{
+								Waiter.HideWaiter();
 								MessageBox.Show(ex.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
 							}
 						})

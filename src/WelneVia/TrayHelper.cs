@@ -90,18 +90,19 @@ namespace WelneVia
 		{
 			try
 			{
-				var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(ObtaRa.SettingsHelper.BridgeKeyPath);
-
-				if (key != null && CloudService != null)
+				using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(ObtaRa.SettingsHelper.BridgeKeyPath))
 				{
-					var url = CloudService.AccountsUrl;
+					if (key != null && CloudService != null)
+					{
+						var url = CloudService.AccountsUrl;
 
-					string email = (string)key.GetValue("userEmail");
-					string pass = (string)key.GetValue("password");
+						string email = (string)key.GetValue("userEmail");
+						string pass = (string)key.GetValue("password");
 
-					url = url + @"?action=login&user=" + email + "&password=" + pass;
+						url = url + @"?action=login&user=" + System.Net.WebUtility.UrlEncode(email) + "&password=" + System.Net.WebUtility.UrlEncode(pass);
 
-					BrowserHelper.OpenUrlWithDefaultBrowser(url);
+						BrowserHelper.OpenUrlWithDefaultBrowser(url);
+					}
 				}
 			}
 			catch (Exception ex)

@@ -24,12 +24,14 @@ namespace WelneVia
 
             try
             {
-                RegistryKey bridgeSettings = Registry.LocalMachine.OpenSubKey(SettingsHelper.BridgeKeyPath);
-                if (bridgeSettings != null)
+                using (RegistryKey bridgeSettings = Registry.LocalMachine.OpenSubKey(SettingsHelper.BridgeKeyPath))
                 {
-                    _model.Token = (string)(bridgeSettings.GetValue(SettingsHelper.AuthTokenKey));
-                    _model.User = (string)(bridgeSettings.GetValue(SettingsHelper.UserEmailKey));
-                    _model.Password = (string)(bridgeSettings.GetValue(SettingsHelper.PasswordKey));
+                    if (bridgeSettings != null)
+                    {
+                        _model.Token = (string)(bridgeSettings.GetValue(SettingsHelper.AuthTokenKey));
+                        _model.User = (string)(bridgeSettings.GetValue(SettingsHelper.UserEmailKey));
+                        _model.Password = (string)(bridgeSettings.GetValue(SettingsHelper.PasswordKey));
+                    }
                 }
                 this.DataContext = _model;
             }
@@ -127,6 +129,13 @@ namespace WelneVia
                         }
                         catch (Exception ex)
                         {
+                            Action a = () =>
+                                {
+                                    progessBar.Visibility = System.Windows.Visibility.Hidden;
+                                    btnClose.IsEnabled = true;
+                                };
+                            this.Dispatcher.BeginInvoke(a);
+                            Waiter.HideWaiter();
                             MessageBox.Show(ex.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                         }
                     }) { IsBackground = true, Name = "Upload Image Thread" }.Start();
@@ -220,12 +229,12 @@ namespace WelneVia
 
                 if (!url.Contains("user") && !string.IsNullOrWhiteSpace(_model.User))
                 {
-                    url += "&user=" + _model.User;
+                    url += (url.Contains("?") ? "&" : "?") + "user=" + WebUtility.UrlEncode(_model.User);
                 }
 
                 if (!url.Contains("password") && !string.IsNullOrWhiteSpace(_model.Password))
                 {
-                    url += "&password=" + _model.Password;
+                    url += (url.Contains("?") ? "&" : "?") + "password=" + WebUtility.UrlEncode(_model.Password);
                 }
 
                 BrowserHelper.OpenUrlWithDefaultBrowser(url);

@@ -85,7 +85,7 @@ namespace WelneVia
 
 		private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
 		{
-			if (e.Key == Key.Cancel)
+			if (e.Key == Key.Escape)
 			{
 				HideWaiter();
 
