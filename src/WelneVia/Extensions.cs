@@ -15,9 +15,12 @@ namespace WelneVia
         /// Check recursively if the logical tree has errors
         /// </summary>
         /// <param name="obj">control from where to start recursion</param>
-        /// <returns>true if all controls are valid, otherwise false</returns>
+        /// <returns>true if all controls are valid, otherwise false; a collapsed control (a field the form hides) counts as valid</returns>
         public static bool IsValid(this DependencyObject obj)
         {
+            if ((obj as UIElement) != null && (obj as UIElement).Visibility == Visibility.Collapsed)
+                return true;
+
             // The dependency object is valid if it has no errors and all
             // of its children (that are dependency objects) are error-free.
             if (Validation.GetHasError(obj))
