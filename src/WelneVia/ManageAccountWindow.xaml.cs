@@ -28,7 +28,7 @@ namespace WelneVia
 				{
 					if (key != null)
 					{
-						_model.Token = (string)key.GetValue("authToken");
+						_model.Token = (string)key.GetValue(ObtaRa.SettingsHelper.AuthTokenKey);
 
 						var token = BrilaVoBridge.Extensions.DecodeBase64(_model.Token);
 						var splitIndex = token.IndexOf('+');
@@ -36,7 +36,7 @@ namespace WelneVia
 						{
 							_model.Password = token.Substring(splitIndex + 1);
 						}
-						_model.Email = (string)key.GetValue("userEmail");
+						_model.Email = (string)key.GetValue(ObtaRa.SettingsHelper.UserEmailKey);
 					}
 				}
 				this.DataContext = _model;
@@ -72,9 +72,9 @@ namespace WelneVia
 								{
 									using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(ObtaRa.SettingsHelper.BridgeKeyPath))
 									{
-										key.SetValue("authToken", _model.Token);
-										key.SetValue("userEmail", _model.Email);
-										key.SetValue("password", BrilaVoBridge.Extensions.CreateMD5(_model.Password));
+										key.SetValue(ObtaRa.SettingsHelper.AuthTokenKey, _model.Token);
+										key.SetValue(ObtaRa.SettingsHelper.UserEmailKey, _model.Email);
+										key.SetValue(ObtaRa.SettingsHelper.PasswordKey, BrilaVoBridge.Extensions.CreateMD5(_model.Password));
 									}
 								}
 

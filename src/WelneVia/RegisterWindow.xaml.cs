@@ -69,9 +69,9 @@ namespace WelneVia
 										{
 											using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(ObtaRa.SettingsHelper.BridgeKeyPath))
 											{
-												key.SetValue("authToken", _model.Token);
-												key.SetValue("userEmail", _model.Email);
-												key.SetValue("password", BrilaVoBridge.Extensions.CreateMD5(_model.Password));
+												key.SetValue(ObtaRa.SettingsHelper.AuthTokenKey, _model.Token);
+												key.SetValue(ObtaRa.SettingsHelper.UserEmailKey, _model.Email);
+												key.SetValue(ObtaRa.SettingsHelper.PasswordKey, BrilaVoBridge.Extensions.CreateMD5(_model.Password));
 											}
 										}
 

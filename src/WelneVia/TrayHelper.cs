@@ -96,8 +96,8 @@ namespace WelneVia
 					{
 						var url = CloudService.AccountsUrl;
 
-						string email = (string)key.GetValue("userEmail");
-						string pass = (string)key.GetValue("password");
+						string email = (string)key.GetValue(ObtaRa.SettingsHelper.UserEmailKey);
+						string pass = (string)key.GetValue(ObtaRa.SettingsHelper.PasswordKey);
 
 						url = url + @"?action=login&user=" + System.Net.WebUtility.UrlEncode(email) + "&password=" + System.Net.WebUtility.UrlEncode(pass);
 
