@@ -19,9 +19,7 @@ namespace WelneVia
 
         void UpdateToken()
         {
-            string toEncode = Email + "+" + Password;
-            string base64String = toEncode.CreateBase64();
-            this.Token = base64String;
+            this.Token = (Email + "+" + Password).CreateBase64();
         }
 
         #region IDataErrorInfo
